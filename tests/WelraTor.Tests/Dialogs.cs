@@ -1,0 +1,30 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+// The tests share the program's folder (Portals.xml, Translations.xml, Data\...): one at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Nortavex.Startup.Tests
+{
+    static class Dialogs
+    {
+        /// <summary>
+        /// Acts once on the next shown form of type T, from the message loop that shows it.
+        /// </summary>
+        public static void Answer<T>(Action<T> answer) where T : Form
+        {
+            EventHandler idle = null;
+            idle = (sender, e) =>
+            {
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null)
+                    return;
+                Application.Idle -= idle;
+                answer(form);
+            };
+            Application.Idle += idle;
+        }
+    }
+}

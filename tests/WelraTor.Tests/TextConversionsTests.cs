@@ -1,0 +1,25 @@
+using Xunit;
+
+namespace Nortavex.Startup.Tests
+{
+    public class TextConversionsTests
+    {
+        [Fact]
+        public void QuotedPrintableAndBase64AreDecodedAsUtf8()
+        {
+            Assert.Equal("caf\u00e9 = ok", TextConversions.QuotedPrintableDecode("caf=C3=A9 =3D ok"));
+            Assert.Equal("", TextConversions.QuotedPrintableDecode(null));
+            Assert.Equal("h\u00e9", TextConversions.Base64Decode("aMOp"));
+            Assert.Equal("", TextConversions.Base64Decode(""));
+        }
+
+        [Fact]
+        public void TextOfAPageLosesCommentsTagsAndEmptyLines()
+        {
+            Assert.Equal("AB\r\nC & D", TextConversions.ExtractTextFromHTML("<p>A<!-- note -->B</p><BR>  \r\n\r\n  C &amp; D"));
+            Assert.Equal("Hello World", TextConversions.ExtractTextFromHTMLBody(
+                "<html><head><title>Error</title></head><body><b>Hello</b>&nbsp;\u00a0World</body></html>"));
+            Assert.Equal("", TextConversions.ExtractTextFromHTML(""));
+        }
+    }
+}
