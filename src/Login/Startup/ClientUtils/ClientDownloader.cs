@@ -222,7 +222,7 @@ namespace Nortavex.Startup
                 while (true)
                 {
                     var key = r.ReadString();
-                    localVersions[key.ToLower()] = r.ReadString();
+                    localVersions[key] = r.ReadString();
                     if (!File.Exists(Application.StartupPath + key))
                         localVersions.Remove(key.ToLower());
                 }
@@ -256,7 +256,7 @@ namespace Nortavex.Startup
                 foreach (var file in assm)
                 {
                     s = file;
-                    s = Strings.Replace(s.ToLower().Substring(path.Length), @"\", "/", 1, -1, CompareMethod.Binary);
+                    s = Strings.Replace(s.Substring(path.Length), @"\", "/", 1, -1, CompareMethod.Binary);
                     System.IO.FileInfo fi_ = new System.IO.FileInfo(s);
                     if (!localVersions.ContainsKey(s) && fi_.Name.ToLower() != "versions.txt")
                         //version tag for file is lost (due to deleted file list - clear cache)
