@@ -10,13 +10,16 @@ namespace Nortavex.Startup.Tests
 {
     static class Dialogs
     {
+        static EventHandler s_Pending;
+
         /// <summary>
-        /// Acts once on the next shown form of type T, from the message loop that shows it.
+        /// Acts once on the next shown form of type T, from the message loop that shows it; replaces an answer not yet given.
         /// </summary>
         public static void Answer<T>(Action<T> answer) where T : Form
         {
+            Application.Idle -= s_Pending;
             EventHandler idle = null;
-            idle = (sender, e) =>
+            s_Pending = idle = (sender, e) =>
             {
                 var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
                 if (form == null)

@@ -35,7 +35,7 @@ namespace Nortavex.Startup.Tests
             new History().SaveHistory(entries, "bob", null);
             loaded.Clear();
             Assert.Equal("bob", new History().LoadHistory(loaded, lookup));
-            Assert.Equal(1, loaded.Count);
+            Assert.Same(m_Beta, Assert.Single(loaded.Values));
         }
     }
 }
