@@ -69,17 +69,32 @@ namespace Nortavex.Startup.Tests
         }
 
         [Fact]
-        public void SelectingAPortalTestsItMergesItsPortalsAndFetchesItsLogo()
+        public void AddingPortalsMergesThePortalsOfTheServerEntered()
         {
             Put("download/Update_Portals.xml", PortalConfigurationsTests.ConfigurationXml(m_Url, PortalConfigurationsTests.PortalXml(Guid, "Demo", m_Url)));
+            Serve();
+            var configurations = new PortalConfigurations();
+            var dialog = new AddPortal(Connection(), configurations);
+            Dialogs.Answer<AddPortal>(form =>
+            {
+                form.Controls["TextBoxAddress"].Text = m_Url;
+                ((Button)form.Controls["ButtonOK"]).PerformClick();
+            });
+
+            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+            Assert.Equal(Guid, dialog.AddedPortalGuid);
+            Assert.Equal("Demo", configurations.PortalGuidLookup[Guid].Name);
+            Assert.Equal(m_Url, configurations.StartupURL);
+            Assert.False(File.Exists(Local("Remote_Portals_1.xml")));
+        }
+
+        [Fact]
+        public void SelectingAPortalTestsItAndFetchesItsLogo()
+        {
             Put("Data/Objects/" + Guid + "/portal_logo.gif", "GIF89a");
             Serve();
             var connection = Connection();
-
-            string file = connection.DownloadUpdatePortalXml(m_Url);
-            var configurations = new PortalConfigurations();
-            Assert.Equal(Guid, configurations.UpdateXML(file, true, true));
-            var portal = configurations.PortalGuidLookup[Guid];
+            var portal = new PortalInfo(Guid, "Demo", m_Url);
             connection.Test(portal);
             connection.DownloadFile(portal, "/Data/Objects/" + Guid + "/portal_logo.gif");
             Assert.Equal("GIF89a", File.ReadAllText(Local("Data/Objects/" + Guid + "/portal_logo.gif")));
