@@ -202,7 +202,7 @@ namespace Nortavex.Startup
 				{
 					SetProxy(req);
 				}
-				req.Timeout = Math.Min(m_addTimeout, TotalTimeout);
+				req.Timeout = Math.Min(Timeout + m_addTimeout, TotalTimeout);
 				return (HttpWebResponse)req.GetResponse();
 			}
 			catch (WebException ex)

@@ -26,10 +26,16 @@ namespace Nortavex.Startup.Tests
 
         public PortalServerTests()
         {
+            m_Url = FreeLoopbackUrl();
+        }
+
+        internal static string FreeLoopbackUrl()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            m_Url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            string url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
+            return url;
         }
 
         public void Dispose()
@@ -198,6 +204,30 @@ namespace Nortavex.Startup.Tests
             DateTime time = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             Assert.Equal("older", Encoding.UTF8.GetString(ws.DownloadFile("bin/WelraTor.exe", ref time)));
             Assert.Equal(new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc), time.ToUniversalTime());
+        }
+    }
+
+    public class WebAppServiceConnectionTests
+    {
+        [Fact]
+        public void APortalThatAnswersAfterAMomentIsNotFailedOver()
+        {
+            string url = PortalServerTests.FreeLoopbackUrl();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var context = listener.GetContext();
+                System.Threading.Thread.Sleep(100);
+                context.Response.Close();
+            });
+            var portal = new PortalInfo(System.Guid.NewGuid().ToString(), "Slow", url);
+            portal.AddAlternativeURL("http://localhost:1/");
+
+            new WebAppServiceConnection { Credentials = new Credentials(Path.Combine(Application.StartupPath, "Data", "Credentials", "tests.dat")) }.Test(portal);
+            listener.Close();
+            Assert.Equal(url, portal.CurrentURL);
         }
     }
 }
