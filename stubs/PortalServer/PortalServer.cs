@@ -203,7 +203,7 @@ namespace Nortavex.Stubs
                             {
                                 w.WriteStartElement("DownloadFileInfo", ServiceNamespace);
                                 w.WriteElementString("Filename", ServiceNamespace, "/Data/Objects/" + portal + "/Assemblies" + file.Substring(folder.Length).Replace('\\', '/'));
-                                w.WriteElementString("Version", ServiceNamespace, Version(file));
+                                w.WriteElementString("Version", ServiceNamespace, Version(File.ReadAllBytes(file)));
                                 w.WriteElementString("CompressionMode", ServiceNamespace, "0");
                                 w.WriteEndElement();
                             }
@@ -218,9 +218,9 @@ namespace Nortavex.Stubs
                         string file = Path.Combine(m_Root, filename.TrimStart('/'));
                         if (!filename.StartsWith("/Data/Objects/" + portal + "/Assemblies/", StringComparison.OrdinalIgnoreCase) || !File.Exists(file))
                             return SendFault(response, "File " + filename + " is not known on this server.");
-                        if (argument(info, "Version") == Version(file))
-                            return SendSoap(response, 200, "DownloadFileDataResponse", w => { });
                         byte[] data = File.ReadAllBytes(file);
+                        if (argument(info, "Version") == Version(data))
+                            return SendSoap(response, 200, "DownloadFileDataResponse", w => { });
                         if (argument(info, "CompressionMode") == "1")
                         {
                             var packed = new MemoryStream();
@@ -237,11 +237,11 @@ namespace Nortavex.Stubs
             }
         }
 
-        static string Version(string file)
+        static string Version(byte[] content)
         {
             using (var sha = SHA1.Create())
             {
-                return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "");
+                return BitConverter.ToString(sha.ComputeHash(content)).Replace("-", "");
             }
         }
 

@@ -9,7 +9,7 @@ namespace Nortavex.Startup.Tests
 {
     public class CredentialsTests : IDisposable
     {
-        readonly string m_File = Path.Combine(Application.StartupPath, "Data", "Credentials", "tests.dat");
+        readonly string m_File = PortalServerTests.CredentialsFile;
 
         public void Dispose()
         {

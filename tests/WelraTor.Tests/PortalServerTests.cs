@@ -21,7 +21,7 @@ namespace Nortavex.Startup.Tests
         const string Guid = "3f2b8c1e-6a4d-4e8b-9c2a-1d5e7f9a0b11";
         readonly string m_Root = Path.Combine(Path.GetTempPath(), "portal-" + System.Guid.NewGuid());
         readonly string m_Url;
-        readonly string m_CredentialsFile = Path.Combine(Application.StartupPath, "Data", "Credentials", "tests.dat");
+        internal static readonly string CredentialsFile = Path.Combine(Application.StartupPath, "Data", "Credentials", "tests.dat");
         PortalServer m_Server;
 
         public PortalServerTests()
@@ -42,7 +42,7 @@ namespace Nortavex.Startup.Tests
         {
             m_Server.Stop();
             Directory.Delete(m_Root, true);
-            foreach (var file in new[] { "Portals.xml", "Translations.xml", "Remote_Portals_1.xml", "page.xml", Path.Combine("Data", "Credentials", "tests.dat") })
+            foreach (var file in new[] { "Portals.xml", "Translations.xml", "Remote_Portals_1.xml", "page.xml", CredentialsFile })
                 File.Delete(Path.Combine(Application.StartupPath, file));
             if (Directory.Exists(Path.Combine(Application.StartupPath, "Data", "Objects")))
                 Directory.Delete(Path.Combine(Application.StartupPath, "Data", "Objects"), true);
@@ -69,7 +69,7 @@ namespace Nortavex.Startup.Tests
 
         WebAppServiceConnection Connection()
         {
-            var connection = new WebAppServiceConnection { Credentials = new Credentials(m_CredentialsFile) };
+            var connection = new WebAppServiceConnection { Credentials = new Credentials(CredentialsFile) };
             connection.Credentials.Load();
             return connection;
         }
@@ -225,7 +225,7 @@ namespace Nortavex.Startup.Tests
             var portal = new PortalInfo(System.Guid.NewGuid().ToString(), "Slow", url);
             portal.AddAlternativeURL("http://localhost:1/");
 
-            new WebAppServiceConnection { Credentials = new Credentials(Path.Combine(Application.StartupPath, "Data", "Credentials", "tests.dat")) }.Test(portal);
+            new WebAppServiceConnection { Credentials = new Credentials(PortalServerTests.CredentialsFile) }.Test(portal);
             listener.Close();
             Assert.Equal(url, portal.CurrentURL);
         }
