@@ -25,7 +25,7 @@ namespace Nortavex.Stubs
         readonly string m_Password;
 
         /// <param name="root">the folder served as the web root</param>
-        /// <param name="prefix">where to listen, such as http://localhost:8089/</param>
+        /// <param name="prefix">where to listen, such as http://*:8089/</param>
         /// <param name="user">with a password: the Basic credentials that every GET must carry</param>
         public PortalServer(string root, string prefix, string user = null, string password = null)
         {
@@ -45,7 +45,7 @@ namespace Nortavex.Stubs
                 Console.Error.WriteLine("Usage: PortalServer.exe ROOT [PREFIX [USER PASSWORD]]");
                 return 2;
             }
-            string prefix = args.Length > 1 ? args[1] : "http://localhost:8089/";
+            string prefix = args.Length > 1 ? args[1] : "http://*:8089/";
             new PortalServer(args[0], prefix, args.Length > 3 ? args[2] : null, args.Length > 3 ? args[3] : null).Start();
             Console.WriteLine("Serving {0} on {1}", args[0], prefix);
             Thread.Sleep(Timeout.Infinite);

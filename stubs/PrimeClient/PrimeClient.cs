@@ -1,5 +1,6 @@
 // Stand-in for the portal's client program PrimeClient.exe that WelraTor starts after a login:
-// it appends one line with the arguments that it was given to PrimeClient.log in its own folder, and exits.
+// it appends one line, its own file name (PrimeClient.exe or PrimeClient32.exe) and then the arguments that it was
+// given, to PrimeClient.log in its own folder, and exits.
 using System;
 using System.IO;
 using System.Linq;
@@ -9,6 +10,6 @@ static class PrimeClient
     static void Main(string[] args)
     {
         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrimeClient.log"),
-            string.Join(" ", args.Select(a => "\"" + a + "\"")) + Environment.NewLine);
+            Path.GetFileName(typeof(PrimeClient).Assembly.Location) + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")) + Environment.NewLine);
     }
 }
