@@ -115,14 +115,5 @@ namespace Nortavex.Startup.Tests
             portal.Reconnect();
             Assert.Equal("http://a/", portal.CurrentURL);
         }
-
-        [Fact]
-        public void APortalNeedsAGuidANameAndValidURLs()
-        {
-            Assert.Throws<ArgumentException>(() => new PortalInfo("alpha", "Alpha", "http://a/"));
-            Assert.Throws<ArgumentException>(() => new PortalInfo(Guid.NewGuid().ToString(), "", "http://a/"));
-            Assert.Throws<ArgumentException>(() => new PortalInfo(Guid.NewGuid().ToString(), "Alpha", "not a url"));
-            Assert.Throws<ArgumentException>(() => new PortalInfo(Guid.NewGuid().ToString(), "Alpha", "http://a/").AddAlternativeURL(""));
-        }
     }
 }

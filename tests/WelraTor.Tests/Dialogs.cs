@@ -13,7 +13,7 @@ namespace Nortavex.Startup.Tests
         static EventHandler s_Pending;
 
         /// <summary>
-        /// Acts once on the next shown form of type T, from the message loop that shows it; replaces an answer not yet given.
+        /// Acts once on the newest shown form of type T, from the message loop that shows it; replaces an answer not yet given.
         /// </summary>
         public static void Answer<T>(Action<T> answer) where T : Form
         {
@@ -21,7 +21,7 @@ namespace Nortavex.Startup.Tests
             EventHandler idle = null;
             s_Pending = idle = (sender, e) =>
             {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var form = Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
                 if (form == null)
                     return;
                 Application.Idle -= idle;

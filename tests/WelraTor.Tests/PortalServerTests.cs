@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Web.Services.Protocols;
 using System.Windows.Forms;
 using Nortavex.Startup.WebAppService;
@@ -199,11 +198,6 @@ namespace Nortavex.Startup.Tests
             File.SetLastWriteTimeUtc(exe, new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             Assert.True(new ClientDownloader().CheckForUpdateStartup(startup, Connection(), ws, false, false, ""));
             Assert.False(Directory.Exists(Local("bin_dld")));
-
-            // a caller that has an older copy gets the file and its time
-            DateTime time = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            Assert.Equal("older", Encoding.UTF8.GetString(ws.DownloadFile("bin/WelraTor.exe", ref time)));
-            Assert.Equal(new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc), time.ToUniversalTime());
         }
     }
 

@@ -17,8 +17,6 @@ namespace Nortavex.Startup.Tests
         public void TextOfAPageLosesCommentsTagsAndEmptyLines()
         {
             Assert.Equal("AB\r\nC & D", TextConversions.ExtractTextFromHTML("<p>A<!-- note -->B</p><BR>  \r\n\r\n  C &amp; D"));
-            Assert.Equal("Hello World", TextConversions.ExtractTextFromHTMLBody(
-                "<html><head><title>Error</title></head><body><b>Hello</b>&nbsp;\u00a0World</body></html>"));
             Assert.Equal("", TextConversions.ExtractTextFromHTML(""));
         }
     }

@@ -15,7 +15,7 @@ namespace Nortavex.Startup.Tests
         public TranslationsTests()
         {
             File.WriteAllText(m_File, "<translations>"
-                + "<language code=\"default\"><data name=\"Exit\"><value>Quit</value></data><data name=\"Portal\"><value>Portal</value></data></language>"
+                + "<language code=\"default\"><data name=\"Exit\"><value>Quit</value></data><data name=\"Portal\"><value>Site</value></data></language>"
                 + "<language code=\"de\"><data name=\"EXIT\"><value>Beenden</value></data></language>"
                 + "</translations>");
             Translations.Clear();
@@ -33,7 +33,7 @@ namespace Nortavex.Startup.Tests
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-AT");
             Assert.Equal("Beenden", Translations.GetCaption("exit"));
-            Assert.Equal("Portal", Translations.GetCaption("Portal"));
+            Assert.Equal("Site", Translations.GetCaption("Portal"));
             Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
             Assert.Equal("Quit", Translations.GetCaption("Exit"));
             Assert.Equal("Server timed out.\r\nDo you want to retry?", Translations.GetCaption("Server timed out.@LF Do you want to retry?"));
