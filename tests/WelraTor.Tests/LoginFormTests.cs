@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Nortavex.Stubs;
 using Xunit;
+using static Nortavex.Startup.Tests.PortalServerTests;
 
 namespace Nortavex.Startup.Tests
 {
@@ -46,11 +47,6 @@ namespace Nortavex.Startup.Tests
             foreach (var folder in new[] { "Data/History", "Data/Objects", "Data/Tracer", "Documents" })
                 if (Directory.Exists(Local(folder)))
                     Directory.Delete(Local(folder), true);
-        }
-
-        static string Local(string path)
-        {
-            return Path.Combine(Application.StartupPath, path);
         }
 
         void Click(string handler)

@@ -61,7 +61,7 @@ namespace Nortavex.Startup.Tests
             return file;
         }
 
-        static string Local(string path)
+        internal static string Local(string path)
         {
             return Path.Combine(Application.StartupPath, path);
         }
