@@ -430,7 +430,7 @@ namespace Nortavex.Startup
 						}
 						if (string.IsNullOrEmpty(text))
 						{
-							break;
+							throw new WebException("Download failed", WebExceptionStatus.ProtocolError);
 						}
 						remoteFilename = text;
 						text = "";
@@ -586,7 +586,7 @@ namespace Nortavex.Startup
 			}
 			catch (Exception ex3)
 			{
-				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Error while downloading " + remoteFilename + " -> " + localFilename + localExtension, ex3);
+				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Error while downloading " + remoteFilename + " -> " + localFilename + localExtension + ": {0}", ex3);
 				throw;
 			}
 			finally
@@ -619,7 +619,7 @@ namespace Nortavex.Startup
 			{
 				throw new ArgumentNullException("Test connection method requires a PortalInfo object");
 			}
-			do
+			while (true)
 			{
 				try
 				{
@@ -641,6 +641,10 @@ namespace Nortavex.Startup
 				catch (BW2ConnectFailedException)
 				{
 					System.Threading.Thread.Sleep(500);
+					if (!portalinfo.Failover())
+					{
+						throw;
+					}
 					continue;
 				}
 				catch (WebException ex)
@@ -664,7 +668,6 @@ namespace Nortavex.Startup
 				}
 				break;
 			}
-			while (portalinfo.Failover());
 		}
 
 		public string DownloadUpdatePortalXml(string uri)

@@ -112,6 +112,25 @@ namespace Nortavex.Startup.Tests
         }
 
         [Fact]
+        public void TestingAPortalTriesItsAddressAgainAfterCredentialsAndFailsWhenNoAddressAnswers()
+        {
+            Put("Data/Objects/" + Guid + "/portal_logo.gif", "GIF89a");
+            Serve("alice", "s3cret");
+            var portal = new PortalInfo(Guid, "Demo", m_Url);
+            portal.AddAlternativeURL("http://localhost:1/");
+            Dialogs.Answer<CredentialsForm>(form =>
+            {
+                form.Controls["UserName"].Text = "alice";
+                form.Controls["Password"].Text = "s3cret";
+                form.DialogResult = DialogResult.OK;
+            });
+            Connection().Test(portal);
+            Assert.Equal(m_Url, portal.CurrentURL);
+
+            Assert.Throws<BW2ConnectFailedException>(() => Connection().Test(new PortalInfo(Guid, "Demo", "http://localhost:1/")));
+        }
+
+        [Fact]
         public void DownloadFileAnswersNotFoundNotModifiedTheExeFallbackAndErrorPages()
         {
             Put("download/Translations.xml", "<translations/>");

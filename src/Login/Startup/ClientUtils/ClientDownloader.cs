@@ -43,6 +43,7 @@ namespace Nortavex.Startup
             OnProgressChanged(0, "Checking connection with the selected portal....");
 
             //check portal availability
+            retry:
             try
             {
                 connection.Test(startUpPortal, "download/Portals.xml");
@@ -58,6 +59,7 @@ namespace Nortavex.Startup
                     return false;
                 else if (choice == MsgBoxResult.Ignore)
                     return true;
+                goto retry;
             }
             catch (System.Net.WebException ex)
             {
@@ -85,7 +87,7 @@ namespace Nortavex.Startup
                     else if (choice == MsgBoxResult.Ignore)
                         return true;
                 }
-
+                goto retry;
             }
             catch (Exception ex)
             {
@@ -94,6 +96,7 @@ namespace Nortavex.Startup
                     return false;
                 else if (choice == MsgBoxResult.Ignore)
                     return true;
+                goto retry;
             }
 
             OnProgressChanged(0, "Checking for the startup updates...");
