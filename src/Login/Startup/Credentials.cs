@@ -81,7 +81,7 @@ namespace Nortavex.Startup
                                 m_CredentialCache.Add(new Uri(fld[1]), fld[0], nc);
                             }
 
-                            m_Credentials[fld[0].ToLower() + " " + fld[1]] = fld;
+                            m_Credentials[fld[0].ToLower() + " " + fld[1].ToLower()] = fld;
 
                         }
                     }
@@ -154,7 +154,8 @@ namespace Nortavex.Startup
             f.Text = realm;
 
             //remove wrong or failed credentials if exists
-            m_CredentialCache.Remove(uriPrefix, authTypes);
+            foreach (var ss in Strings.Split(authTypes, ",", -1, CompareMethod.Binary))
+                m_CredentialCache.Remove(uriPrefix, Strings.Trim(ss));
 
             if (f.ShowDialog() == DialogResult.OK)
             {
