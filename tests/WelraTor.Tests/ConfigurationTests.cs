@@ -81,6 +81,11 @@ namespace Nortavex.Startup.Tests
 
             configurations.UpdateXML(m_ServerFile, true, false);
             Assert.Equal(new[] { "Alpha renamed", "Beta" }, LocalPortalNames());
+
+            // a portal is the same whatever the case of its guid
+            File.WriteAllText(m_ServerFile, ConfigurationXml(null, PortalXml(GuidA.ToUpper(), "Alpha upper", "http://server/")));
+            configurations.UpdateXML(m_ServerFile, true, false);
+            Assert.Equal(new[] { "Alpha upper", "Beta" }, LocalPortalNames());
         }
 
         [Fact]

@@ -180,7 +180,7 @@ namespace Nortavex.Startup
                 foreach (XmlNode node in xmldoc.DocumentElement.SelectNodes(@"/Configuration/Portals/Portal"))
                 {
                     SyncNode(xmldocOld, xmldoc, "/Configuration/Portals", "Portal",
-                        @"/Configuration/Portals/Portal[Guid='" + GetXmlValue(node, "Guid", "").ToLower() + @"']", replaceLocalSettings ||
+                        @"/Configuration/Portals/Portal[translate(Guid,'ABCDEF','abcdef')='" + GetXmlValue(node, "Guid", "").ToLower() + @"']", replaceLocalSettings ||
                         GetXmlValue(node, "Guid", "").ToLower() == RecentPortalGuid);
                 }
 
@@ -337,8 +337,8 @@ namespace Nortavex.Startup
                                 {
                                 }
 
-                                m_Portals.Add(pi);
                                 m_PortalGuidLookup.Add(pi.PortalGuid.ToLower(), pi);
+                                m_Portals.Add(pi);
                             }
                             catch (Exception ex)
                             {
