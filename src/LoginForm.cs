@@ -143,10 +143,9 @@ namespace Nortavex.Startup
 		protected System.Drawing.Image ImageFromFile(String fn) 
 		{
 			System.Drawing.Image ret = null;
-			using (MemoryStream tmp = new MemoryStream(File.ReadAllBytes(fn), false)) 
-			{
-				ret = System.Drawing.Image.FromStream(tmp) as System.Drawing.Image;
-			}
+			// the image reads from its stream while it lives, so the stream stays open
+			MemoryStream tmp = new MemoryStream(File.ReadAllBytes(fn), false);
+			ret = System.Drawing.Image.FromStream(tmp) as System.Drawing.Image;
 			return ret;
 		}
 		#endregion
@@ -227,7 +226,7 @@ namespace Nortavex.Startup
 						foreach (DictionaryEntry HistoryEntry in m_HistoryEntries) 
 						{
 							if ((Convert.ToString(HistoryEntry.Key).IndexOf("\\") < 0) &&
-								(Convert.ToString(HistoryEntry.Key).ToLower().StartsWith(sName))) 
+								(Convert.ToString(HistoryEntry.Key).ToLower().StartsWith(sName.ToLower()))) 
 							{
 								TextBoxUsername.Text = Convert.ToString(HistoryEntry.Key);
 								TextBoxUsername.Select(sName.Length, TextBoxUsername.Text.Length - sName.Length);
@@ -339,7 +338,7 @@ namespace Nortavex.Startup
 										var item = DropDownPortal.Items[i] as PortalInfo;
 										if (item != null)
 										{
-											if (item.PortalGuid == selectedGuid)
+											if (string.Compare(item.PortalGuid, selectedGuid, true) == 0)
 											{
 												DropDownPortal.SelectedIndex = i;
 												break;
@@ -501,8 +500,14 @@ namespace Nortavex.Startup
 					}
 				}
 			} 
-			catch (Exception) 
-			{ }
+			catch (Exception ex) 
+			{
+				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Login: {0}", ex);
+				Interaction.MsgBox(GetCaption(ex.Message), MsgBoxStyle.SystemModal, GetCaption("Login"));
+				Show();
+				m_busy = false;
+				ButtonOK.Enabled = true;
+			}
 		}
 
 		private void RefreshPortalInfo( string selectedGuid = "")
@@ -522,9 +527,13 @@ namespace Nortavex.Startup
 			foreach (PortalInfo portalInfo in m_PortalConfigurations.Portals) 
 			{
 				int i = DropDownPortal.Items.Add(portalInfo);
-				if (!string.IsNullOrEmpty(selectedGuid) && portalInfo.PortalGuid == selectedGuid)
+				if (!string.IsNullOrEmpty(selectedGuid) && string.Compare(portalInfo.PortalGuid, selectedGuid, true) == 0)
 				{
 					index = i;
+				}
+				else if (i <= index)
+				{
+					index++; // sorted in before the selected one
 				}
 			}
 			DropDownPortal.Sorted = false;

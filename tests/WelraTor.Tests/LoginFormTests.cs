@@ -21,19 +21,19 @@ namespace Nortavex.Startup.Tests
         const string GuidA = "3f2b8c1e-6a4d-4e8b-9c2a-1d5e7f9a0b11";
         const string GuidB = "8a6d2f40-1c3b-4d7e-a5f9-6e2c0b4d9f22";
         readonly string m_Root = Path.Combine(Path.GetTempPath(), "portal-" + Guid.NewGuid());
+        readonly string m_Url = PortalServerTests.FreeLoopbackUrl();
         readonly PortalServer m_Server;
         readonly LoginForm m_Form;
 
         public LoginFormTests()
         {
-            string url = PortalServerTests.FreeLoopbackUrl();
             Directory.CreateDirectory(Path.Combine(m_Root, "Data/Objects/" + GuidA));
             Directory.CreateDirectory(Path.Combine(m_Root, "Data/Objects/" + GuidB));
-            m_Server = new PortalServer(m_Root, url);
+            m_Server = new PortalServer(m_Root, m_Url);
             m_Server.Start();
             File.WriteAllText(Local("Portals.xml"), PortalConfigurationsTests.ConfigurationXml(null,
-                PortalConfigurationsTests.PortalXml(GuidA, "Demo", url), PortalConfigurationsTests.PortalXml(GuidB, "Training", url)));
-            new History().SaveHistory(CollectionsUtil.CreateCaseInsensitiveHashtable(), "Alice", new PortalInfo(GuidA, "Demo", url));
+                PortalConfigurationsTests.PortalXml(GuidB, "Training", m_Url), PortalConfigurationsTests.PortalXml(GuidA, "Demo", m_Url)));
+            new History().SaveHistory(CollectionsUtil.CreateCaseInsensitiveHashtable(), "Alice", new PortalInfo(GuidA, "Demo", m_Url));
             m_Form = new LoginForm(new StartUpArguments(new[] { "WelraTor.exe" }));
             m_Form.Show();
         }
@@ -116,6 +116,36 @@ namespace Nortavex.Startup.Tests
             Assert.DoesNotContain(GuidA, File.ReadAllText(Local("Portals.xml")));
             Assert.Contains(GuidB, File.ReadAllText(Local("Portals.xml")));
             Assert.Equal(new[] { GuidB }, Control<ComboBox>("DropDownPortal").Items.OfType<PortalInfo>().Select(p => p.PortalGuid));
+        }
+
+        [Fact]
+        public void AddingPortalsSelectsTheFirstPortalOfTheServer()
+        {
+            Directory.CreateDirectory(Path.Combine(m_Root, "download"));
+            File.WriteAllText(Path.Combine(m_Root, "download/Update_Portals.xml"), PortalConfigurationsTests.ConfigurationXml(null,
+                PortalConfigurationsTests.PortalXml(GuidB, "Training", m_Url)));
+            Dialogs.Answer<AddPortal>(form =>
+            {
+                form.Controls["TextBoxAddress"].Text = m_Url;
+                ((Button)form.Controls["ButtonOK"]).PerformClick();
+            });
+            Click("MenuItemAddPortals_Click");
+
+            Assert.Equal("Training", Control<ComboBox>("DropDownPortal").SelectedItem.ToString());
+        }
+
+        [Fact]
+        public void ALoginThatFailsSaysWhyAndLetsTheUserTryAgain()
+        {
+            Directory.CreateDirectory(Path.Combine(m_Root, "Data/Objects/" + GuidA + "/Assemblies"));
+            File.WriteAllText(Path.Combine(m_Root, "Data/Objects/" + GuidA + "/Assemblies/PrimeClient.exe"), "not a program");
+            string shown = null;
+            Dialogs.Answer<Form>(box => { shown = box.Text; box.Close(); });
+            Click("ButtonOK_Click");
+
+            Assert.Equal("Login", shown);
+            Assert.True(m_Form.Visible);
+            Assert.True(Control<Button>("ButtonOK").Enabled);
         }
 
         [Fact]
