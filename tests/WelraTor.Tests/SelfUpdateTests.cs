@@ -129,12 +129,14 @@ namespace Nortavex.Startup.Tests
             Assert.Equal(time, File.GetLastWriteTimeUtc(App("WelraTor.exe")));
         }
 
-        [Fact]
-        public void AnUpdateSwapsTheDownloadedWelraTorInAndRestartsIt()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)] // a former update moved the old WelraTor.exe aside and stopped
+        public void AnUpdateSwapsTheDownloadedWelraTorInAndRestartsIt(bool installed)
         {
             string downloaded = App("bin_dld/WelraTor.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(downloaded));
-            File.Copy(Path.Combine(Application.StartupPath, "WelraTor.exe"), App("WelraTor.exe"));
+            File.Copy(Path.Combine(Application.StartupPath, "WelraTor.exe"), App(installed ? "WelraTor.exe" : "WelraTor_old.exe"));
             File.Copy(Path.Combine(Application.StartupPath, "WelraTor.exe"), downloaded);
             var time = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(downloaded, time);

@@ -43,14 +43,16 @@ namespace Nortavex.Startup
                         if (System.IO.File.Exists(Path.Combine(stPath, StartupApplicationName)))
                         {
                             int i = 30;
-                            if (System.IO.File.Exists(Path.Combine(destPath, StartupApplicationNameOld)))
-                                System.IO.File.Delete(Path.Combine(destPath, StartupApplicationNameOld));
 
                             while (i > 0)
                             {
                                 try
                                 {
-                                    System.IO.File.Move(Path.Combine(destPath, StartupApplicationName), Path.Combine(destPath, StartupApplicationNameOld));
+                                    if (System.IO.File.Exists(Path.Combine(destPath, StartupApplicationNameOld)))
+                                        System.IO.File.Delete(Path.Combine(destPath, StartupApplicationNameOld));
+                                    // a former try may have moved it aside already
+                                    if (System.IO.File.Exists(Path.Combine(destPath, StartupApplicationName)))
+                                        System.IO.File.Move(Path.Combine(destPath, StartupApplicationName), Path.Combine(destPath, StartupApplicationNameOld));
                                     System.IO.File.Move(Path.Combine(stPath, StartupApplicationName), Path.Combine(destPath, StartupApplicationName));
                                     if (System.IO.File.Exists(Path.Combine(destPath, StartupApplicationNameOld)))
                                         System.IO.File.Delete(Path.Combine(destPath, StartupApplicationNameOld));
