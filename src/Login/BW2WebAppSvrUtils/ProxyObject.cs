@@ -19,8 +19,8 @@ namespace Nortavex.Startup
 
         public object InvokeMethod(string methodName, params object[] args)
         {
-            var method = type.GetMethod(methodName, args == null ? null : args.Select(a => a.GetType()).ToArray());
-            return method.Invoke(obj, args);            
+            // the binder takes a null argument list and null arguments, which have no type to look the method up by
+            return type.InvokeMember(methodName, System.Reflection.BindingFlags.InvokeMethod, null, obj, args);
         }
 
         public void SetPropertyValue(string propertyName, object value)

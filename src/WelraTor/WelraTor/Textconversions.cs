@@ -15,6 +15,10 @@ namespace Nortavex.Startup
             int bIndex = 0;
             int sIndex = 0;
             int count = 0;
+            // soft line breaks ('=' at the end of a line or of the text) only join the lines
+            SourceText = SourceText.Replace("=\r\n", "").Replace("=\n", "");
+            if (SourceText.EndsWith("="))
+                SourceText = SourceText.Substring(0, SourceText.Length - 1);
             char[] s = SourceText.ToCharArray();
 
             // trivial and probalby wrong correction for counting the number of quotedprintable characters

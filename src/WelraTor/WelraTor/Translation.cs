@@ -70,8 +70,8 @@ namespace Nortavex.Startup
         {
             if (m_transTree == null)
             {
-                // build language hash
-                m_transTree = new Hashtable();
+                // build language hash, published once it is complete
+                Hashtable transTree = new Hashtable();
 
                 // open the document
                 XmlReaderSettings settings = new XmlReaderSettings {ConformanceLevel = ConformanceLevel.Fragment, IgnoreWhitespace = true, IgnoreComments = true,};
@@ -96,7 +96,7 @@ namespace Nortavex.Startup
                         {
                             langKey = @"neutral"; // since empty means the current culture
                         }
-                        m_transTree[langKey.ToLower()] = translations;
+                        transTree[langKey.ToLower()] = translations;
 
                         ReadTranslations(translations, node);
                     }
@@ -115,6 +115,7 @@ namespace Nortavex.Startup
                         System.IO.File.Delete(xmlFile);
                     }
                 }
+                m_transTree = transTree;
             }
         }
 
