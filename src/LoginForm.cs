@@ -516,7 +516,7 @@ namespace Nortavex.Startup
 			m_PortalConfigurations.ReadPortalInfo();
 
 			// Adjust connection parameters ...
-			m_Connection.UserProxy = m_PortalConfigurations.UseProxy;
+			m_Connection.UseProxy = m_PortalConfigurations.UseProxy;
 			m_Connection.ProxyUrl = m_PortalConfigurations.ProxyUrl;
 
 			// Populate drop-down with portal configurations ...

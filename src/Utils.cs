@@ -38,14 +38,14 @@ namespace Nortavex.Startup
 			isTraceSourceConfigured = true;
 			string path = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data"), "Tracer");
 			AssertPathExists(path);
-			string text = System.IO.Path.Combine(path, "startup.log");
-			if (System.IO.File.Exists(text) && System.IO.File.GetLastWriteTime(text).CompareTo(DateTime.Today) < 0)
+			string logFile = System.IO.Path.Combine(path, "startup.log");
+			if (System.IO.File.Exists(logFile) && System.IO.File.GetLastWriteTime(logFile).CompareTo(DateTime.Today) < 0)
 			{
-				System.IO.File.Delete(text);
+				System.IO.File.Delete(logFile);
 			}
 			Trace.AutoFlush = true;
 			ts.Listeners.Clear();
-			TextWriterTraceListener listener = new TextWriterTraceListener(text)
+			TextWriterTraceListener listener = new TextWriterTraceListener(logFile)
 			{
 				TraceOutputOptions = TraceOptions.DateTime
 			};
@@ -77,7 +77,7 @@ namespace Nortavex.Startup
 
 		private Credentials m_Credentials;
 
-		public bool UserProxy
+		public bool UseProxy
 		{
 			get
 			{
@@ -117,33 +117,31 @@ namespace Nortavex.Startup
 
 		private void OnProgressChanged(int percent, string text)
 		{
-			System.Threading.Interlocked.CompareExchange(ref this.ProgressChanged, null, null)?.Invoke(this, new System.ComponentModel.ProgressChangedEventArgs(percent, Translations.GetCaption(text)));
+			ProgressChanged?.Invoke(this, new System.ComponentModel.ProgressChangedEventArgs(percent, Translations.GetCaption(text)));
 		}
 
 		private bool ResolveDNS(HttpWebRequest w)
 		{
 			bool result = true;
 			System.Uri requestUri = w.RequestUri;
-			if (requestUri.HostNameType != UriHostNameType.IPv4 && requestUri.HostNameType != UriHostNameType.IPv6 && !m_htres.ContainsKey(requestUri.Host))
+			if (requestUri.HostNameType != UriHostNameType.IPv4 && requestUri.HostNameType != UriHostNameType.IPv6 && !m_ResolvedHosts.ContainsKey(requestUri.Host))
 			{
-				DateTime now = DateTime.Now;
-				string text = "";
+				DateTime start = DateTime.Now;
+				string resolution = "";
 				try
 				{
-					IPAddress[] addressList = Dns.GetHostEntry(requestUri.Host).AddressList;
-					foreach (IPAddress iPAddress in addressList)
+					foreach (IPAddress address in Dns.GetHostEntry(requestUri.Host).AddressList)
 					{
-						text = text + iPAddress.ToString() + " ";
+						resolution = resolution + address.ToString() + " ";
 					}
-					m_htres[requestUri.Host] = text;
+					m_ResolvedHosts[requestUri.Host] = resolution;
 				}
 				catch (Exception ex)
 				{
-					text = "Resolve error for " + requestUri.Host + ": " + ex.Message;
+					resolution = "Resolve error for " + requestUri.Host + ": " + ex.Message;
 					result = false;
 				}
-				DateTime now2 = DateTime.Now;
-				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "DNS Preresolve " + requestUri.Host + " results: " + text + " in " + now2.Subtract(now).TotalMilliseconds.ToString("0.000") + " ms");
+				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "DNS Preresolve " + requestUri.Host + " results: " + resolution + " in " + DateTime.Now.Subtract(start).TotalMilliseconds.ToString("0.000") + " ms");
 			}
 			return result;
 		}
@@ -190,7 +188,7 @@ namespace Nortavex.Startup
 
 		private HttpWebResponse GetResponse(HttpWebRequest req, int Timeout = 5000, int TotalTimeout = 10000, bool interactive = true, bool autofailover = false)
 		{
-			DateTime dateTime = DateTime.Now;
+			DateTime start = DateTime.Now;
 			req.ServicePoint.ConnectionLimit = 10;
 			try
 			{
@@ -214,11 +212,11 @@ namespace Nortavex.Startup
 				if (ex.Status == WebExceptionStatus.Timeout)
 				{
 					m_addTimeout += Timeout / 2;
-					if (autofailover && (m_addTimeout >= TotalTimeout || DateTime.Now.Subtract(dateTime).TotalMilliseconds > (double)TotalTimeout))
+					if (autofailover && (m_addTimeout >= TotalTimeout || DateTime.Now.Subtract(start).TotalMilliseconds > TotalTimeout))
 					{
 						throw new BW2ConnectFailedException(ex);
 					}
-					if (DateTime.Now.Subtract(dateTime).TotalMilliseconds > (double)TotalTimeout)
+					if (DateTime.Now.Subtract(start).TotalMilliseconds > TotalTimeout)
 					{
 						if (interactive)
 						{
@@ -242,18 +240,18 @@ namespace Nortavex.Startup
 					{
 						if (httpWebResponse.StatusCode == HttpStatusCode.Unauthorized)
 						{
-							string text = httpWebResponse.Headers["WWW-Authenticate"];
-							if (!string.IsNullOrEmpty(text))
+							string authenticate = httpWebResponse.Headers["WWW-Authenticate"];
+							if (!string.IsNullOrEmpty(authenticate))
 							{
-								int num = text.ToLower().IndexOf(" realm=");
-								string authType = text;
-								string text2 = Translations.GetCaption("Authentication");
-								if (num >= 0)
+								int realmIndex = authenticate.ToLower().IndexOf(" realm=");
+								string authType = authenticate;
+								string realm = Translations.GetCaption("Authentication");
+								if (realmIndex >= 0)
 								{
-									authType = text.Substring(0, num);
-									text2 = text.Substring(num + 7).Trim('"');
+									authType = authenticate.Substring(0, realmIndex);
+									realm = authenticate.Substring(realmIndex + 7).Trim('"');
 								}
-								if (m_Credentials.PromptForUserCredentials(httpWebResponse.ResponseUri, authType, text2))
+								if (m_Credentials.PromptForUserCredentials(httpWebResponse.ResponseUri, authType, realm))
 								{
 									throw new BW2Exception("retry");
 								}
@@ -262,10 +260,9 @@ namespace Nortavex.Startup
 						else if (httpWebResponse.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
 						{
 							Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Proxy Authentication Required");
-							string[] allKeys = httpWebResponse.Headers.AllKeys;
-							foreach (string text3 in allKeys)
+							foreach (string header in httpWebResponse.Headers.AllKeys)
 							{
-								Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Header." + text3 + "=" + httpWebResponse.Headers[text3]);
+								Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Header." + header + "=" + httpWebResponse.Headers[header]);
 							}
 							try
 							{
@@ -275,18 +272,18 @@ namespace Nortavex.Startup
 							catch
 							{
 							}
-							string text4 = httpWebResponse.Headers["Proxy-Authenticate"];
-							if (!string.IsNullOrEmpty(text4))
+							string authenticate = httpWebResponse.Headers["Proxy-Authenticate"];
+							if (!string.IsNullOrEmpty(authenticate))
 							{
-								int num2 = text4.ToLower().IndexOf(" realm=");
-								string authType2 = text4;
-								string text5 = Translations.GetCaption("Proxy Authentication");
-								if (num2 >= 0)
+								int realmIndex = authenticate.ToLower().IndexOf(" realm=");
+								string authType = authenticate;
+								string realm = Translations.GetCaption("Proxy Authentication");
+								if (realmIndex >= 0)
 								{
-									authType2 = text4.Substring(0, num2);
-									text5 = text4.Substring(num2 + 7).Trim('"');
+									authType = authenticate.Substring(0, realmIndex);
+									realm = authenticate.Substring(realmIndex + 7).Trim('"');
 								}
-								if (m_Credentials.PromptForUserCredentials(req.Proxy.GetProxy(httpWebResponse.ResponseUri), authType2, text5))
+								if (m_Credentials.PromptForUserCredentials(req.Proxy.GetProxy(httpWebResponse.ResponseUri), authType, realm))
 								{
 									throw new BW2Exception("retry");
 								}
@@ -306,9 +303,9 @@ namespace Nortavex.Startup
 				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "WebException: {0}", ex.Message);
 				throw;
 			}
-			catch (IOException ex2)
+			catch (IOException ex)
 			{
-				throw new BW2ConnectFailedException(ex2);
+				throw new BW2ConnectFailedException(ex);
 			}
 		}
 
@@ -325,10 +322,10 @@ namespace Nortavex.Startup
 		internal bool DownloadFile(string remoteFilename, string localFilename, string localExtension = "", object tstamp = null, int timeout = 0, bool interactive = true)
 		{
 			HttpWebResponse httpWebResponse = null;
-			string text = "";
+			string alternateFilename = "";
 			if (remoteFilename.EndsWith(".exe", StringComparison.CurrentCultureIgnoreCase))
 			{
-				text = remoteFilename.Substring(0, remoteFilename.Length - 4) + ".e_x_e_";
+				alternateFilename = remoteFilename.Substring(0, remoteFilename.Length - 4) + ".e_x_e_";
 			}
 			try
 			{
@@ -375,16 +372,16 @@ namespace Nortavex.Startup
 					}
 					catch (BW2Exception ex)
 					{
-						if (!(ex.Message == "retry"))
+						if (ex.Message != "retry")
 						{
 							throw;
 						}
 						httpWebResponse = null;
 					}
-					catch (WebException ex2)
+					catch (WebException ex)
 					{
-						httpWebResponse = (ex2.Response as HttpWebResponse);
-						if (httpWebResponse != null && httpWebResponse.StatusCode != HttpStatusCode.NotModified && ((httpWebResponse.StatusCode != HttpStatusCode.Forbidden && httpWebResponse.StatusCode != HttpStatusCode.NotFound) || string.IsNullOrEmpty(text)))
+						httpWebResponse = ex.Response as HttpWebResponse;
+						if (httpWebResponse != null && httpWebResponse.StatusCode != HttpStatusCode.NotModified && ((httpWebResponse.StatusCode != HttpStatusCode.Forbidden && httpWebResponse.StatusCode != HttpStatusCode.NotFound) || string.IsNullOrEmpty(alternateFilename)))
 						{
 							httpWebResponse = null;
 						}
@@ -428,12 +425,12 @@ namespace Nortavex.Startup
 						catch
 						{
 						}
-						if (string.IsNullOrEmpty(text))
+						if (string.IsNullOrEmpty(alternateFilename))
 						{
 							throw new WebException("Download failed", WebExceptionStatus.ProtocolError);
 						}
-						remoteFilename = text;
-						text = "";
+						remoteFilename = alternateFilename;
+						alternateFilename = "";
 					}
 					else
 					{
@@ -455,30 +452,30 @@ namespace Nortavex.Startup
 				}
 				if (string.Compare(httpWebResponse.ContentType, "text/html", ignoreCase: true) == 0)
 				{
-					string text2 = localFilename + localExtension;
-					int num = text2.LastIndexOf(".");
-					text2 = ((num >= 0) ? text2.Substring(num) : "");
-					if (string.Compare(text2, ".htm", ignoreCase: true) != 0 && string.Compare(text2, ".html", ignoreCase: true) != 0)
+					string extension = localFilename + localExtension;
+					int dot = extension.LastIndexOf(".");
+					extension = dot >= 0 ? extension.Substring(dot) : "";
+					if (string.Compare(extension, ".htm", ignoreCase: true) != 0 && string.Compare(extension, ".html", ignoreCase: true) != 0)
 					{
 						Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Received error page (HTML) instead of file content for: " + remoteFilename);
-						string text3 = Application.StartupPath + "\\ErrorPage.html";
-						FileStream fileStream = new FileStream(text3, FileMode.Create, FileAccess.Write, FileShare.None);
+						string errorPageFile = Application.StartupPath + "\\ErrorPage.html";
+						FileStream fileStream = new FileStream(errorPageFile, FileMode.Create, FileAccess.Write, FileShare.None);
 						Stream responseStream = httpWebResponse.GetResponseStream();
 						BufferedStream bufferedStream = new BufferedStream(responseStream);
-						int num2 = Convert.ToInt32(httpWebResponse.ContentLength);
-						byte[] array = new byte[16384];
+						int contentLength = Convert.ToInt32(httpWebResponse.ContentLength);
+						byte[] buffer = new byte[16384];
 						try
 						{
-							int num3 = 0;
-							while (num3 < num2 || num2 == -1)
+							int received = 0;
+							while (received < contentLength || contentLength == -1)
 							{
-								int num4 = bufferedStream.Read(array, 0, Math.Min(Convert.ToInt32((num2 == -1) ? array.Length : (num2 - num3)), 1024));
-								if (num4 == 0)
+								int read = bufferedStream.Read(buffer, 0, Math.Min(contentLength == -1 ? buffer.Length : contentLength - received, 1024));
+								if (read == 0)
 								{
 									break;
 								}
-								fileStream.Write(array, 0, num4);
-								num3 += num4;
+								fileStream.Write(buffer, 0, read);
+								received += read;
 							}
 						}
 						finally
@@ -495,11 +492,11 @@ namespace Nortavex.Startup
 						catch
 						{
 						}
-						StreamReader streamReader = new StreamReader(text3, encoding);
-						string text4 = "";
+						StreamReader streamReader = new StreamReader(errorPageFile, encoding);
+						string page = "";
 						try
 						{
-							text4 = streamReader.ReadToEnd();
+							page = streamReader.ReadToEnd();
 						}
 						finally
 						{
@@ -511,56 +508,55 @@ namespace Nortavex.Startup
 						case "quoted printable":
 						case "quoted/printable":
 						case "quotedprintable":
-							text4 = TextConversions.QuotedPrintableDecode(text4);
+							page = TextConversions.QuotedPrintableDecode(page);
 							break;
 						case "base64":
-							text4 = TextConversions.Base64Decode(text4);
+							page = TextConversions.Base64Decode(page);
 							break;
 						}
-						text4 = text4.Replace("</p>", "<br></p>");
-						string text6 = TextConversions.ExtractTextFromHTML(text4);
-						Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, text6.Substring(0, Math.Min(text6.Length, 2000)));
-						string text5 = Translations.GetCaption("A network component returned an error page instead of the requested file content.");
+						page = page.Replace("</p>", "<br></p>");
+						string pageText = TextConversions.ExtractTextFromHTML(page);
+						Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, pageText.Substring(0, Math.Min(pageText.Length, 2000)));
 						new ErrorPage
 						{
-							ErrorMessage = text5,
-							ErrorText = text6,
-							LinkFilename = text3
+							ErrorMessage = Translations.GetCaption("A network component returned an error page instead of the requested file content."),
+							ErrorText = pageText,
+							LinkFilename = errorPageFile
 						}.ShowDialog();
 						throw new WebException("A network component returned an error page instead of the requested file content.", WebExceptionStatus.ConnectFailure);
 					}
 				}
-				string text7 = "/" + localFilename;
-				text7 = text7.Substring(text7.LastIndexOfAny("\\/".ToCharArray()) + 1);
+				string fileName = "/" + localFilename;
+				fileName = fileName.Substring(fileName.LastIndexOfAny("\\/".ToCharArray()) + 1);
 				Utils.AssertPathExists(localFilename, isFilePath: true);
-				FileStream fileStream2 = new FileStream(localFilename + localExtension + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None);
-				Stream responseStream2 = httpWebResponse.GetResponseStream();
-				BufferedStream bufferedStream2 = new BufferedStream(responseStream2);
-				int num5 = Convert.ToInt32(httpWebResponse.ContentLength);
-				byte[] array2 = new byte[16384];
+				FileStream tempFileStream = new FileStream(localFilename + localExtension + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None);
+				Stream downloadStream = httpWebResponse.GetResponseStream();
+				BufferedStream bufferedDownloadStream = new BufferedStream(downloadStream);
+				int downloadLength = Convert.ToInt32(httpWebResponse.ContentLength);
+				byte[] downloadBuffer = new byte[16384];
 				try
 				{
-					int num6 = 0;
-					while (num6 < num5 || num5 == -1)
+					int received = 0;
+					while (received < downloadLength || downloadLength == -1)
 					{
-						if (num5 > 64000)
+						if (downloadLength > 64000)
 						{
-							OnProgressChanged((int)(Convert.ToDouble(num6) / (double)num5 * 100.0), text7);
+							OnProgressChanged((int)(Convert.ToDouble(received) / downloadLength * 100.0), fileName);
 						}
-						int num7 = bufferedStream2.Read(array2, 0, Math.Min(Convert.ToInt32((num5 == -1) ? array2.Length : (num5 - num6)), 1024));
-						if (num7 == 0)
+						int read = bufferedDownloadStream.Read(downloadBuffer, 0, Math.Min(downloadLength == -1 ? downloadBuffer.Length : downloadLength - received, 1024));
+						if (read == 0)
 						{
 							break;
 						}
-						fileStream2.Write(array2, 0, num7);
-						num6 += num7;
+						tempFileStream.Write(downloadBuffer, 0, read);
+						received += read;
 					}
 				}
 				finally
 				{
-					bufferedStream2.Close();
-					responseStream2.Close();
-					fileStream2.Close();
+					bufferedDownloadStream.Close();
+					downloadStream.Close();
+					tempFileStream.Close();
 				}
 				File.SetLastWriteTime(localFilename + localExtension + ".tmp", httpWebResponse.LastModified);
 				FileInfo fileInfo = new FileInfo(localFilename + localExtension);
@@ -584,9 +580,9 @@ namespace Nortavex.Startup
 				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Web exception: " + remoteFilename + " -> " + localFilename + localExtension);
 				throw;
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Error while downloading " + remoteFilename + " -> " + localFilename + localExtension + ": {0}", ex3);
+				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Error while downloading " + remoteFilename + " -> " + localFilename + localExtension + ": {0}", ex);
 				throw;
 			}
 			finally
@@ -606,7 +602,7 @@ namespace Nortavex.Startup
 			return true;
 		}
 
-		private Hashtable m_htres = new Hashtable();
+		private Hashtable m_ResolvedHosts = new Hashtable();
 
 		public void Test(PortalInfo portal)
 		{
@@ -623,8 +619,7 @@ namespace Nortavex.Startup
 			{
 				try
 				{
-					HttpWebRequest httpWebRequest = null;
-					httpWebRequest = (HttpWebRequest)WebRequest.Create(portalinfo.CurrentURL + filename);
+					HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(portalinfo.CurrentURL + filename);
 					httpWebRequest.Pipelined = false;
 					httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip;
 					GetResponse(httpWebRequest, 1000, 3000, true, true).Close();
@@ -658,9 +653,9 @@ namespace Nortavex.Startup
 						}
 						if (httpWebResponse.StatusCode == HttpStatusCode.NotFound)
 						{
-							string text = portalinfo.Name + " (" + portalinfo.PortalGuid + ")";
-							Utils.StartUpTraceSource.TraceEvent(TraceEventType.Warning, 1, "Portal not found:" + text);
-							System.Windows.Forms.MessageBox.Show(Translations.GetCaption("Portal not found on server.") + "\r\n" + text);
+							string portalName = portalinfo.Name + " (" + portalinfo.PortalGuid + ")";
+							Utils.StartUpTraceSource.TraceEvent(TraceEventType.Warning, 1, "Portal not found:" + portalName);
+							System.Windows.Forms.MessageBox.Show(Translations.GetCaption("Portal not found on server.") + "\r\n" + portalName);
 							break;
 						}
 					}
@@ -674,7 +669,6 @@ namespace Nortavex.Startup
 		{
 			uri = uri.TrimEnd("/".ToCharArray());
 			uri = uri.TrimEnd("\\".ToCharArray());
-			string result = null;
 			for (int i = 1; i <= 2; i++)
 			{
 				try
@@ -683,9 +677,9 @@ namespace Nortavex.Startup
 					{
 						try
 						{
-							string text = System.IO.Path.Combine(Application.StartupPath, "Remote_Portals_1.xml");
-							DownloadFile(uri + "/download/Update_Portals.xml", text, "", null, 3000 + (i - 1) * 5000, interactive: false);
-							return text;
+							string localFile = System.IO.Path.Combine(Application.StartupPath, "Remote_Portals_1.xml");
+							DownloadFile(uri + "/download/Update_Portals.xml", localFile, "", null, 3000 + (i - 1) * 5000, interactive: false);
+							return localFile;
 						}
 						catch (BW2Exception ex)
 						{
@@ -696,32 +690,32 @@ namespace Nortavex.Startup
 						}
 					}
 				}
-				catch (WebException ex2)
+				catch (WebException ex)
 				{
-					HttpWebResponse httpWebResponse = ex2.Response as HttpWebResponse;
+					HttpWebResponse httpWebResponse = ex.Response as HttpWebResponse;
 					if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.NotFound)
 					{
 						break;
 					}
-					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Error while downloading Update_Portals.xml: {0}", ex2.Message);
+					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Error while downloading Update_Portals.xml: {0}", ex.Message);
 				}
-				catch (BW2ConnectFailedCancelException ex3)
+				catch (BW2ConnectFailedCancelException ex)
 				{
-					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Connect failed (cancel) while downloading Update_Portals.xml: {0}", ex3.Message);
+					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Connect failed (cancel) while downloading Update_Portals.xml: {0}", ex.Message);
 					break;
 				}
-				catch (BW2ConnectFailedException ex4)
+				catch (BW2ConnectFailedException ex)
 				{
-					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Connect failed while downloading Update_Portals.xml: {0}", ex4.Message);
+					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Connect failed while downloading Update_Portals.xml: {0}", ex.Message);
 					throw;
 				}
-				catch (Exception ex5)
+				catch (Exception ex)
 				{
-					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Unexpected error while downloading Update_Portals.xmlL: {0}", ex5);
+					Utils.StartUpTraceSource.TraceEvent(TraceEventType.Error, 1, "Unexpected error while downloading Update_Portals.xmlL: {0}", ex);
 					break;
 				}
 			}
-			return result;
+			return null;
 		}
 	}
 }
