@@ -40,7 +40,7 @@ namespace Nortavex.Startup
             {
                 if (File.Exists(m_filepath))
                 {
-                    var cp = new Nortavex.Startup.Security.CryptoProvider();
+                    var crypto = new Nortavex.Startup.Security.CryptoProvider();
                     var fs = new FileStream(m_filepath, FileMode.Open, FileAccess.Read);
                     var r = new BinaryReader(fs);
 
@@ -50,7 +50,7 @@ namespace Nortavex.Startup
                     r.Read(data, 0, reclen);
 
 
-                    data = cp.Decrypt(data, SecretKey);
+                    data = crypto.Decrypt(data, SecretKey);
 
 
                     r.Close();
@@ -64,24 +64,21 @@ namespace Nortavex.Startup
                     for (var i = 0; i <= reccount - 1; i++)
                     {
                         int nfields = r.ReadInt32();
-                        string[] fld = new string[nfields];
+                        string[] fields = new string[nfields];
                         for (var j = 0; j <= nfields - 1; j++)
                         {
-                            fld[j] = r.ReadString();
+                            fields[j] = r.ReadString();
                         }
-                        if (!string.IsNullOrEmpty(fld[0]))
+                        if (!string.IsNullOrEmpty(fields[0]))
                         {
 
-                            NetworkCredential nc = null;
-
-                            var authType = fld[0].ToLower();
+                            var authType = fields[0].ToLower();
                             if (authType == "basic" || authType == "digest")
                             {
-                                nc = new NetworkCredential(fld[2], fld[3], fld[4]);
-                                m_CredentialCache.Add(new Uri(fld[1]), fld[0], nc);
+                                m_CredentialCache.Add(new Uri(fields[1]), fields[0], new NetworkCredential(fields[2], fields[3], fields[4]));
                             }
 
-                            m_Credentials[fld[0].ToLower() + " " + fld[1].ToLower()] = fld;
+                            m_Credentials[fields[0].ToLower() + " " + fields[1].ToLower()] = fields;
 
                         }
                     }
@@ -98,21 +95,17 @@ namespace Nortavex.Startup
         }
         public void Save()
         {
-            BinaryWriter w = null;
-
             var ms = new MemoryStream();
-            w = new BinaryWriter(ms);
+            var w = new BinaryWriter(ms);
 
-            DictionaryEntry entry = default(DictionaryEntry);
             w.Write(m_Credentials.Count);
-            foreach (DictionaryEntry entry_loopVariable in m_Credentials)
+            foreach (DictionaryEntry entry in m_Credentials)
             {
-                entry = entry_loopVariable;
-                var fl = entry.Value as string[];
-                w.Write(fl.Length);
-                for (var i = 0; i <= fl.GetUpperBound(0); i++)
+                var fields = entry.Value as string[];
+                w.Write(fields.Length);
+                for (var i = 0; i <= fields.GetUpperBound(0); i++)
                 {
-                    w.Write(fl[i]);
+                    w.Write(fields[i]);
                 }
             }
             w.Close();
@@ -122,8 +115,8 @@ namespace Nortavex.Startup
             ms.Close();
 
 
-            var cp = new Nortavex.Startup.Security.CryptoProvider();
-            data = cp.Encrypt(data, SecretKey, Nortavex.Startup.Security.EncryptionMethod.RC2_128Bit, Nortavex.Startup.Security.CompressionMethod.DeflateCompression, Nortavex.Startup.Security.MessageAuthenticationMethod.SHA1);
+            var crypto = new Nortavex.Startup.Security.CryptoProvider();
+            data = crypto.Encrypt(data, SecretKey, Nortavex.Startup.Security.EncryptionMethod.RC2_128Bit, Nortavex.Startup.Security.CompressionMethod.DeflateCompression, Nortavex.Startup.Security.MessageAuthenticationMethod.SHA1);
 
 
             //this is to avoid loss of data if operation fails
@@ -150,26 +143,26 @@ namespace Nortavex.Startup
 
         public bool PromptForUserCredentials(Uri uriPrefix, string authTypes, string realm)
         {
-            var f = new CredentialsForm();
-            f.Text = realm;
+            var form = new CredentialsForm();
+            form.Text = realm;
 
             //remove wrong or failed credentials if exists
-            foreach (var ss in Strings.Split(authTypes, ",", -1, CompareMethod.Binary))
-                m_CredentialCache.Remove(uriPrefix, Strings.Trim(ss));
+            foreach (var type in Strings.Split(authTypes, ",", -1, CompareMethod.Binary))
+                m_CredentialCache.Remove(uriPrefix, Strings.Trim(type));
 
-            if (f.ShowDialog() == DialogResult.OK)
+            if (form.ShowDialog() == DialogResult.OK)
             {
                 //userid and pass in dialog
 
-                var c = new NetworkCredential(f.UserNameText, f.PasswordText);
-                foreach (var ss in Strings.Split(authTypes, ",", -1, CompareMethod.Binary))
+                var credential = new NetworkCredential(form.UserNameText, form.PasswordText);
+                foreach (var type in Strings.Split(authTypes, ",", -1, CompareMethod.Binary))
                 {
-                    var s = Strings.Trim(ss);
+                    var authType = Strings.Trim(type);
                     try
                     {
-                        m_CredentialCache.Add(uriPrefix, s, c);
-                        string[] f_ = new string[] { s, uriPrefix.ToString(), f.UserNameText, f.PasswordText, ""};
-                        m_Credentials[f_[0].ToLower() + " " + f_[1].ToLower()] = f_;
+                        m_CredentialCache.Add(uriPrefix, authType, credential);
+                        string[] fields = new string[] { authType, uriPrefix.ToString(), form.UserNameText, form.PasswordText, ""};
+                        m_Credentials[fields[0].ToLower() + " " + fields[1].ToLower()] = fields;
                     }
                     catch
                     {
