@@ -108,8 +108,6 @@ namespace Nortavex.Startup
 
                 object localLastWriteTimeUtc = null;
 
-                bool rtc = false;
-
                 //has no argument about last write time, so it wil always downoad
                 try
                 {
@@ -136,7 +134,7 @@ namespace Nortavex.Startup
                     }
                 }
 
-                rtc = false;
+                bool downloaded = false;
                 ws.Url = startUpPortal.CurrentURL + "/io.asmx";
                 try
                 {
@@ -152,7 +150,7 @@ namespace Nortavex.Startup
 
                     File.SetLastWriteTimeUtc(Path.Combine(updateSourceFolder, StartupApplicationName), dt);
 
-                    rtc = true;
+                    downloaded = true;
                 }
                 catch (System.Net.WebException)
                 {
@@ -160,7 +158,7 @@ namespace Nortavex.Startup
                 catch (IOException)
                 {
                 }
-                if (rtc)
+                if (downloaded)
                 {
                     OnProgressChanged(0, "Restarting Login form...");
 
@@ -253,17 +251,12 @@ namespace Nortavex.Startup
             //build a list of all file in a client parent folder
             try
             {
-                var assm = System.IO.Directory.GetFiles(path + partialAssembliesPath);
-                string s = null;
-
-                foreach (var file in assm)
+                foreach (var file in System.IO.Directory.GetFiles(path + partialAssembliesPath))
                 {
-                    s = file;
-                    s = Strings.Replace(s.Substring(path.Length), @"\", "/", 1, -1, CompareMethod.Binary);
-                    System.IO.FileInfo fi_ = new System.IO.FileInfo(s);
-                    if (!localVersions.ContainsKey(s) && fi_.Name.ToLower() != "versions.txt")
+                    var key = Strings.Replace(file.Substring(path.Length), @"\", "/", 1, -1, CompareMethod.Binary);
+                    if (!localVersions.ContainsKey(key) && new System.IO.FileInfo(key).Name.ToLower() != "versions.txt")
                         //version tag for file is lost (due to deleted file list - clear cache)
-                        localVersions.Add(s, "unknown");
+                        localVersions.Add(key, "unknown");
                 }
             }
             catch
@@ -308,9 +301,9 @@ namespace Nortavex.Startup
                 List<Task> pending = new List<Task>();
                 for (int i = 0; i <= dfis.Length - 1; i += numberOfObjectsPerRequest)
                 {
-                    var tmpI = i;
+                    var start = i;
                     Task t = new Task(
-                        () => DownloadFileInfos(ws, pguid, dfis, localVersions, tmpI, numberOfObjectsPerRequest, optimizedDownloader), TaskCreationOptions.LongRunning);
+                        () => DownloadFileInfos(ws, pguid, dfis, localVersions, start, numberOfObjectsPerRequest, optimizedDownloader), TaskCreationOptions.LongRunning);
                     pending.Add(t);
                     t.Start();
                 }
@@ -318,19 +311,19 @@ namespace Nortavex.Startup
 
                 //We need to wait with some periodic refresh of progress just in case the download actually fails
 
-                var pc = MaxRefreshCyclesWithoutProgress;
-                var ldaks = m_DownloadedAssembliesCounter;
-                while (!Task.WaitAll(pending.ToArray(), ProgressRefreshPeriod) && --pc > 0)
+                var cyclesLeft = MaxRefreshCyclesWithoutProgress;
+                var lastCount = m_DownloadedAssembliesCounter;
+                while (!Task.WaitAll(pending.ToArray(), ProgressRefreshPeriod) && --cyclesLeft > 0)
                 {
                     OnProgressChanged((int)(Convert.ToDouble(m_DownloadedAssembliesCounter) / dfis.Length * 100.0), string.Format("Assembly {0}/{1}", m_DownloadedAssembliesCounter, dfis.Length));
-                    if (ldaks < m_DownloadedAssembliesCounter)
+                    if (lastCount < m_DownloadedAssembliesCounter)
                     {
-                        pc = MaxRefreshCyclesWithoutProgress;
-                        ldaks = m_DownloadedAssembliesCounter;
+                        cyclesLeft = MaxRefreshCyclesWithoutProgress;
+                        lastCount = m_DownloadedAssembliesCounter;
                     }
                 }
 
-                if (pc == 0)
+                if (cyclesLeft == 0)
                 {
                     throw new TimeoutException("Failed to download assemblies within a predefined time inverval");
                 }
@@ -361,17 +354,17 @@ namespace Nortavex.Startup
 
         //ws must be prepared to work
         //this method checks if it needs update,,. if yes, will update, otherwise will just return
-        private void DownloadFileInfo(WebAppService.BW2WebAppService ws, string pguid, WebAppService.DownloadFileInfo dfi, string v, bool compress)
+        private void DownloadFileInfo(WebAppService.BW2WebAppService ws, string pguid, WebAppService.DownloadFileInfo dfi, string localVersion, bool compress)
         {
-            if (v == null)
+            if (localVersion == null)
             {
-                v = "";
+                localVersion = "";
             }
-            if (dfi.Version == v)
+            if (dfi.Version == localVersion)
                 return; //already up to date
 
-            var ver = dfi.Version;
-            dfi.Version = v;
+            var serverVersion = dfi.Version;
+            dfi.Version = localVersion;
             if (compress)
                 dfi.CompressionMode = 1;
             var data = ws.DownloadFileData(pguid, dfi);
@@ -399,7 +392,7 @@ namespace Nortavex.Startup
                     //If no optimization was applied, file is raw binary
                     File.WriteAllBytes(filename, data);
                 }                
-                dfi.Version = ver;
+                dfi.Version = serverVersion;
             }
         }
 
