@@ -1,13 +1,11 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Xml;
 using System.Web;
 using System.Windows.Forms;
 using System.Diagnostics;
 using Microsoft.VisualBasic;
-using System.Collections;
 
 namespace Nortavex.Startup
 {
@@ -143,7 +141,7 @@ namespace Nortavex.Startup
             }
         }
 
-        public string UpdateXML(string filename, bool replaceLocalSettings, bool replaceLocalStatupSettings)
+        public string UpdateXML(string filename, bool replaceLocalSettings, bool replaceLocalStartupSettings)
         {
             string RecentPortalGuid = "";
             XmlDocument xmldoc = new XmlDocument();
@@ -152,9 +150,9 @@ namespace Nortavex.Startup
 
             try
             {
-                XmlNode COnfigurationNode = xmldoc.DocumentElement.SelectSingleNode("Portals");
-                if (COnfigurationNode != null)
-                    try { RecentPortalGuid = COnfigurationNode.SelectSingleNode("Portal/Guid").InnerText.ToLower(); } catch {} // Pick the first defined
+                XmlNode portalsNode = xmldoc.DocumentElement.SelectSingleNode("Portals");
+                if (portalsNode != null)
+                    try { RecentPortalGuid = portalsNode.SelectSingleNode("Portal/Guid").InnerText.ToLower(); } catch {} // Pick the first defined
             }
             catch
             {
@@ -174,7 +172,7 @@ namespace Nortavex.Startup
                 xmldocOld.Load(path);
 
                 // Add section structures if not exists
-                SyncNode(xmldocOld, xmldoc, "/Configuration", "Startup", "", replaceLocalStatupSettings);
+                SyncNode(xmldocOld, xmldoc, "/Configuration", "Startup", "", replaceLocalStartupSettings);
                 AssertNodeExists(xmldocOld, xmldoc, "/Configuration", "Portals");
 
                 foreach (XmlNode node in xmldoc.DocumentElement.SelectNodes(@"/Configuration/Portals/Portal"))
@@ -202,8 +200,8 @@ namespace Nortavex.Startup
                     xmldoc.PreserveWhitespace = true;
                     xmldoc.Load(path);
 
-                    XmlNode Port = xmldoc.DocumentElement.SelectSingleNode("Portals");
-                    foreach (XmlNode node in Port.SelectNodes("Portal/Guid"))
+                    XmlNode portalsNode = xmldoc.DocumentElement.SelectSingleNode("Portals");
+                    foreach (XmlNode node in portalsNode.SelectNodes("Portal/Guid"))
                     {
                         if (string.Compare(GetXmlValue(node, ""), guid, true) == 0)
                         {
@@ -264,10 +262,10 @@ namespace Nortavex.Startup
                     // get the Alternate Connection URLs for the startup URL
                     try
                     {
-                        XmlNode ConfigurationNode2 = xmldoc.DocumentElement.SelectSingleNode(@"/Configuration/Startup/AlternateURLs");
-                        if (ConfigurationNode2 != null)
+                        XmlNode alternateURLsNode = xmldoc.DocumentElement.SelectSingleNode(@"/Configuration/Startup/AlternateURLs");
+                        if (alternateURLsNode != null)
                         {
-                            foreach (XmlNode altNode in ConfigurationNode2.ChildNodes)
+                            foreach (XmlNode altNode in alternateURLsNode.ChildNodes)
                             {
                                 if (altNode.Name == "URL")
                                 {
@@ -290,13 +288,8 @@ namespace Nortavex.Startup
                         m_StartupAlternateURLs.Add(m_StartupURL);
                     }
 
-                    XmlNodeList mynodes = xmldoc.DocumentElement.SelectSingleNode("Portals").ChildNodes;
-                    XmlNode node = null;
-                    Hashtable connString = CollectionsUtil.CreateCaseInsensitiveHashtable();
-                    foreach (object objnode in mynodes)
+                    foreach (XmlNode node in xmldoc.DocumentElement.SelectSingleNode("Portals").ChildNodes)
                     {
-                        node = (XmlNode)objnode;
-
                         if (node.Name == "Portal")
                         {
                             try
@@ -310,8 +303,6 @@ namespace Nortavex.Startup
                                         node.SelectSingleNode("DisplayName").InnerText,
                                         NormalizeURL(GetXmlValue(node, "ConnectionURL", "")),
                                         bAutoUpdate);
-
-                                connString[pi.PrimaryURL.TrimEnd("\\/".ToCharArray())] = pi;
 
                                 pi.Description = GetXmlValue(node, "Description", "");
 
@@ -369,8 +360,8 @@ namespace Nortavex.Startup
                 return url;
             url = url.Replace(@"\", @"/");
 
-            var writableTempDirPattern = @"/bin/\S*\.aspx";
-            url = System.Text.RegularExpressions.Regex.Replace(url, writableTempDirPattern, @"/");
+            var binPagePattern = @"/bin/\S*\.aspx";
+            url = System.Text.RegularExpressions.Regex.Replace(url, binPagePattern, @"/");
 
             if (!url.EndsWith(@"/"))
                 url += @"/";
