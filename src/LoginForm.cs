@@ -142,11 +142,9 @@ namespace Nortavex.Startup
 		#region Protected
 		protected System.Drawing.Image ImageFromFile(String fn) 
 		{
-			System.Drawing.Image ret = null;
 			// the image reads from its stream while it lives, so the stream stays open
-			MemoryStream tmp = new MemoryStream(File.ReadAllBytes(fn), false);
-			ret = System.Drawing.Image.FromStream(tmp) as System.Drawing.Image;
-			return ret;
+			MemoryStream stream = new MemoryStream(File.ReadAllBytes(fn), false);
+			return System.Drawing.Image.FromStream(stream);
 		}
 		#endregion
 		
@@ -194,8 +192,8 @@ namespace Nortavex.Startup
 			try
 			{
 				// Save history entries ...
-				History HistoryEntries = new History();
-				HistoryEntries.SaveHistory(m_HistoryEntries, TextBoxUsername.Text, (DropDownPortal.SelectedItem as PortalInfo));
+				History history = new History();
+				history.SaveHistory(m_HistoryEntries, TextBoxUsername.Text, (DropDownPortal.SelectedItem as PortalInfo));
 
 				Utils.StartUpTraceSource.TraceEvent(TraceEventType.Information, 0, "Exiting startup process... (Exit button pressed)");
 			}
@@ -467,21 +465,21 @@ namespace Nortavex.Startup
 						username = "";
 					} 
 					
-					CryptoProvider mac = new CryptoProvider();
+					CryptoProvider crypto = new CryptoProvider();
 					// Create MAC of Password
-					Byte[] bPassword = mac.GetMAC( mac.GetMAC( password ), "pw" );
+					Byte[] bPassword = crypto.GetMAC( crypto.GetMAC( password ), "pw" );
 					int i = 0;
 					// My MAC - Key and Salt
 					String key = Environment.UserName.ToLower() + " " + Environment.MachineName.ToLower();
-					long val = Convert.ToInt64(DateTime.UtcNow.Ticks / 10000000); // truncate to seconds
+					long val = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond; // truncate to seconds
 					val += 10 - val % 10; // make sure the salt value will not change for the next 10 seconds (usually also through midnight)
 					val = DateTime.Today.Ticks; // this is a change to strenghten the login through midnight
 					key += " " + Convert.ToString(val);
-					bPassword = mac.Encrypt(bPassword, key, EncryptionMethod.RC2_128Bit, CompressionMethod.None, MessageAuthenticationMethod.SHA1);
+					bPassword = crypto.Encrypt(bPassword, key, EncryptionMethod.RC2_128Bit, CompressionMethod.None, MessageAuthenticationMethod.SHA1);
 
 					// Finally convert to hexadecimal ...
 					password = "";
-					for(i = 0; i <= ((Array)bPassword).GetUpperBound(0); i++) 
+					for(i = 0; i <= bPassword.GetUpperBound(0); i++) 
 					{
 						if (bPassword[i] < 16) 
 							password = password + "0";
@@ -650,8 +648,8 @@ namespace Nortavex.Startup
 			}
 
 			// OK, download succeeded, so save this portal and user to the history for next time
-			History HistoryEntries = new History();
-			HistoryEntries.SaveHistory(m_HistoryEntries, user, portal);
+			History history = new History();
+			history.SaveHistory(m_HistoryEntries, user, portal);
 
 			Application.DoEvents();
 
@@ -768,8 +766,7 @@ namespace Nortavex.Startup
 		{
 			var form = new AddPortal(m_Connection, m_PortalConfigurations);
 			form.Owner = this;
-			var drr = form.ShowDialog();
-			if (drr == DialogResult.OK) 
+			if (form.ShowDialog() == DialogResult.OK) 
 			{
 				RefreshPortalInfo(form.AddedPortalGuid);
 				return true;
@@ -833,8 +830,8 @@ namespace Nortavex.Startup
 			RefreshPortalInfo();
 
 			// Load Settings
-			History HistoryEntries = new History();
-			m_LastUser = HistoryEntries.LoadHistory(m_HistoryEntries, m_PortalConfigurations.PortalGuidLookup);
+			History history = new History();
+			m_LastUser = history.LoadHistory(m_HistoryEntries, m_PortalConfigurations.PortalGuidLookup);
 
             if ((m_LastUser) != null && m_LastUser != "")
             {

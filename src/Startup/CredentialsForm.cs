@@ -24,7 +24,7 @@ namespace Nortavex.Startup
         //Do not modify it using the code editor.
         private System.Windows.Forms.TextBox UserName;
         private System.Windows.Forms.TextBox Password;
-        private System.Windows.Forms.Label Label2;
+        private System.Windows.Forms.Label LabelPassword;
         private System.Windows.Forms.Label LabelUsername;
         private System.Windows.Forms.Button ButtonOK;
         private System.Windows.Forms.Button ButtonCancel;
@@ -38,13 +38,13 @@ namespace Nortavex.Startup
         [System.Diagnostics.DebuggerStepThrough()]
         private void InitializeComponent()
         {
-            var __resources = new System.ComponentModel.ComponentResourceManager(typeof(CredentialsForm));
+            var resources = new System.ComponentModel.ComponentResourceManager(typeof(CredentialsForm));
             this.ButtonOK = new System.Windows.Forms.Button();
             this.ButtonCancel = new System.Windows.Forms.Button();
             this.UserName = new System.Windows.Forms.TextBox();
             this.Password = new System.Windows.Forms.TextBox();
             this.LabelUsername = new System.Windows.Forms.Label();
-            this.Label2 = new System.Windows.Forms.Label();
+            this.LabelPassword = new System.Windows.Forms.Label();
             this.SuspendLayout();
             //
             //ButtonOK
@@ -97,15 +97,15 @@ namespace Nortavex.Startup
             this.LabelUsername.Text = "Username";
             this.LabelUsername.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             //
-            //Label2
+            //LabelPassword
             //
-            this.Label2.ImeMode = System.Windows.Forms.ImeMode.NoControl;
-            this.Label2.Location = new System.Drawing.Point(16, 48);
-            this.Label2.Name = "Label2";
-            this.Label2.Size = new System.Drawing.Size(64, 24);
-            this.Label2.TabIndex = 3;
-            this.Label2.Text = "Password";
-            this.Label2.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.LabelPassword.ImeMode = System.Windows.Forms.ImeMode.NoControl;
+            this.LabelPassword.Location = new System.Drawing.Point(16, 48);
+            this.LabelPassword.Name = "LabelPassword";
+            this.LabelPassword.Size = new System.Drawing.Size(64, 24);
+            this.LabelPassword.TabIndex = 3;
+            this.LabelPassword.Text = "Password";
+            this.LabelPassword.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             //
             //CredentialsForm
             //
@@ -118,9 +118,9 @@ namespace Nortavex.Startup
             this.Controls.Add(this.Password);
             this.Controls.Add(this.ButtonCancel);
             this.Controls.Add(this.ButtonOK);
-            this.Controls.Add(this.Label2);
+            this.Controls.Add(this.LabelPassword);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.Icon = (System.Drawing.Icon)__resources.GetObject("$this.Icon");
+            this.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
             this.Name = "CredentialsForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
             this.Text = "Credentials";
