@@ -35,8 +35,8 @@ namespace Nortavex.Startup
             {
                 if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.FullName == name.FullName))
                 {
-                    var assembly_ = System.Reflection.Assembly.Load(name);
-                    LoadReferencedAssembly(assembly_);
+                    var referenced = System.Reflection.Assembly.Load(name);
+                    LoadReferencedAssembly(referenced);
                 }
             }
         }

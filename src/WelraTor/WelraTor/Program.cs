@@ -37,14 +37,14 @@ namespace Nortavex.Startup
                         {
                         }
 
-                        string stPath = Application.StartupPath;
+                        string sourcePath = Application.StartupPath;
                         string destPath = args.UpdateTargetPath;
 
-                        if (System.IO.File.Exists(Path.Combine(stPath, StartupApplicationName)))
+                        if (System.IO.File.Exists(Path.Combine(sourcePath, StartupApplicationName)))
                         {
-                            int i = 30;
+                            int tries = 30;
 
-                            while (i > 0)
+                            while (tries > 0)
                             {
                                 try
                                 {
@@ -53,7 +53,7 @@ namespace Nortavex.Startup
                                     // a former try may have moved it aside already
                                     if (System.IO.File.Exists(Path.Combine(destPath, StartupApplicationName)))
                                         System.IO.File.Move(Path.Combine(destPath, StartupApplicationName), Path.Combine(destPath, StartupApplicationNameOld));
-                                    System.IO.File.Move(Path.Combine(stPath, StartupApplicationName), Path.Combine(destPath, StartupApplicationName));
+                                    System.IO.File.Move(Path.Combine(sourcePath, StartupApplicationName), Path.Combine(destPath, StartupApplicationName));
                                     if (System.IO.File.Exists(Path.Combine(destPath, StartupApplicationNameOld)))
                                         System.IO.File.Delete(Path.Combine(destPath, StartupApplicationNameOld));
 
@@ -72,7 +72,7 @@ namespace Nortavex.Startup
                                 {
                                 }
                                 Thread.Sleep(1000);
-                                --i;
+                                --tries;
                             }
                             new LoginForm(args);
 

@@ -88,8 +88,7 @@ namespace Nortavex.Startup
             s = htmlTagsRegEx.Replace(s, "");
 
             //Remove all excessive new lines
-            int i;
-            i = 0;
+            int i = 0;
             while (true)
             {
                 i = s.IndexOf("\r\n", i);
